@@ -100,8 +100,8 @@ namespace DBDContest.Tests
         {
             if (emptyNameColumn)
             {
-                File.WriteAllLines(sheet, original.Take(1));
-                original = File.ReadAllLines(sheet);
+                original = original.Take(1).ToArray();
+                File.WriteAllLines(sheet, original);
             }
             WriteInput(work, "Killer: Nobody", "10001", "5");
 
