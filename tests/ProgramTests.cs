@@ -66,7 +66,7 @@ namespace DBDContest.Tests
         public void RecordsTheResultFromTheFolderArgument()
         {
             String input = Path.Combine(work, "input");
-            WriteInput(input, "Killer: Hillbilly", "1200", "950\n");
+            WriteInput(input, "Killer: Hillbilly\n", "1200", "950\n");
 
             (int code, String[] lines) = Run(input);
 
@@ -75,7 +75,7 @@ namespace DBDContest.Tests
             Assert.Contains("name passt", lines);
             Assert.Contains("score1 passt", lines);
             Assert.Contains("score2 passt", lines);
-            Assert.Equal(OriginalWith(4, "Hillbilly,1200,950"), File.ReadAllLines(sheet));
+            Assert.Equal(OriginalWith(5, "Hillbilly,1200,950"), File.ReadAllLines(sheet));
         }
 
         [Fact]
@@ -96,7 +96,7 @@ namespace DBDContest.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void FailedChecksOnlyPrintAndWriteIntoTheBufferRow(bool emptyNameColumn)
+        public void FailedChecksOnlyPrintAndAMissingNameGetsANewRow(bool emptyNameColumn)
         {
             if (emptyNameColumn)
             {
@@ -112,7 +112,7 @@ namespace DBDContest.Tests
             Assert.Contains("score1 passt nicht", lines);
             Assert.Contains("score2 passt", lines);
             Assert.Equal(emptyNameColumn, lines.Contains("No data found."));
-            Assert.Equal(OriginalWith(1, "Nobody,10001,5"), File.ReadAllLines(sheet));
+            Assert.Equal(original.Append("Nobody,10001,5"), File.ReadAllLines(sheet));
         }
 
         [Fact]

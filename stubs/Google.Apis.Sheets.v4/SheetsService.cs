@@ -59,8 +59,8 @@ namespace Google.Apis.Sheets.v4
             {
                 internal SheetRange range;
 
-                // The cells of the range row by row, up to its last row that holds a value;
-                // Values is null when the range holds nothing.
+                // The cells of the range row by row, up to its last row that holds a value and
+                // without trailing empty cells; Values is null when the range holds nothing.
                 public ValueRange Execute()
                 {
                     List<List<String>> rows = range.Read();
@@ -69,7 +69,7 @@ namespace Google.Apis.Sheets.v4
                     if (last >= range.FirstRow)
                     {
                         result.Values = Enumerable.Range(range.FirstRow, last - range.FirstRow + 1)
-                            .Select(row => (IList<Object>)range.Cells(rows, row).ToList<Object>()).ToList();
+                            .Select(row => (IList<Object>)range.Cells(rows, row).Reverse().SkipWhile(String.IsNullOrEmpty).Reverse().ToList<Object>()).ToList();
                     }
                     return result;
                 }
